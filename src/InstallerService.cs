@@ -4,26 +4,26 @@ using Telritor.Helpers;
 using System.Windows;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-namespace Telritor.Installer
+namespace Telritor.Installer.InstallerService
 {
+    public class DownloadAppResponse
+    {
+        [JsonProperty("url")]
+        public string Url { get; set; }
+        [JsonProperty("version")]
+        public string PackageVersion { get; set; }
+        [JsonProperty("hash")]
+        public string Hash { get; set; }
+        [JsonProperty("size")]
+        public int Size { get; set; }
+        [JsonProperty("is_critical_update")]
+        public bool IsCriticalUpdate { get; set; }
+        [JsonProperty("is_uninstallation_required")]
+        public bool IsManualUninstallationRequired { get; set; }
+    }
+
     public class InstallerService
     {
-        public class DownloadAppResponse
-        {
-            [JsonProperty("url")]
-            public string Url { get; set; }
-            [JsonProperty("version")]
-            public string PackageVersion { get; set; }
-            [JsonProperty("hash")]
-            public string Hash { get; set; }
-            [JsonProperty("size")]
-            public int Size { get; set; }
-            [JsonProperty("is_critical_update")]
-            public bool IsCriticalUpdate { get; set; }
-            [JsonProperty("is_uninstallation_required")]
-            public bool IsManualUninstallationRequired { get; set; }
-        }
-
         public static string WHEREIS_SERVER = GetWhereAsPerMode();
         public static int IS_DEVELOPER = IsDeveloper();
 

@@ -434,9 +434,6 @@ namespace Telritor.Installer
 
                 MakeScreenFront();
                 InstallSSL();
-
-                // Register in Firefox certificate exception explictly.
-                RegisterCertExceptionInFirefox();
             }
 
             StartDownloadProcess();
@@ -451,6 +448,8 @@ namespace Telritor.Installer
         private void InstallSSL()
         {
             var t1 = new Task(InstallerHelper.InstallSSL);
+            // Register in Firefox certificate exception explictly, once InstallSSL has made the certificate.
+            t1.ContinueWith(prevTask => this.RegisterCertExceptionInFirefox());
             t1.Start();
         }
 

@@ -1,0 +1,14 @@
+namespace Telritor.DialogService
+{
+    /// <summary>
+    /// The button a dialog was closed with.
+    /// </summary>
+    public enum WBDialogResult
+    {
+        Left,
+        Right,
+        OK,
+        Yes,
+        No
+    }
+}
