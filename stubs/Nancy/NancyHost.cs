@@ -124,8 +124,8 @@ namespace Nancy.Hosting.Self
         }
 
         /// <summary>
-        /// The concrete NancyModule classes of every loaded assembly. Types of an assembly that
-        /// cannot all be loaded are taken as far as they load.
+        /// The concrete NancyModule classes of every loaded assembly. Types that cannot be loaded
+        /// are passed over.
         /// </summary>
         private static List<Type> FindModuleTypes()
         {
@@ -142,7 +142,20 @@ namespace Nancy.Hosting.Self
                     assemblyTypes = ex.Types;
                 }
 
-                types.AddRange(assemblyTypes.Where(t => t != null && !t.IsAbstract && typeof(NancyModule).IsAssignableFrom(t)));
+                foreach (Type type in assemblyTypes)
+                {
+                    try
+                    {
+                        if (type != null && !type.IsAbstract && typeof(NancyModule).IsAssignableFrom(type))
+                        {
+                            types.Add(type);
+                        }
+                    }
+                    catch (TypeLoadException)
+                    {
+                        // A type that refers to an assembly that is not there is no module here.
+                    }
+                }
             }
 
             return types;
