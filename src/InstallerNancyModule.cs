@@ -10,10 +10,10 @@ namespace Telritor.Installer
         public InstallerNancyModule()
         {
             // Downloading, Installing, Completed or Skip; empty before the download starts.
-            Get["/installerStatus"] = parameters => InstallerHelper.InstallerStatus ?? string.Empty;
+            this.Get["/installerStatus"] = parameters => InstallerHelper.InstallerStatus ?? string.Empty;
 
             // The website hands over the credentials to log in with once the app is installed.
-            Get["/launchWithAutoLogin"] = parameters =>
+            this.Get["/launchWithAutoLogin"] = parameters =>
             {
                 string launchCredentials = this.Request.Query["launchCredentials"];
                 AutoLoginInfo autoLoginInfo = InstallerHelper.GetLaunchAutoLoginInfo(launchCredentials);
