@@ -1,6 +1,7 @@
 // Stand-in for the Microsoft.Shell single-instance helper, which no package registry serves:
 // written for the Telritor Installer, with only the members that it calls. A named mutex marks
 // the running instance of a name, and a named pipe carries a later instance's command line to it.
+// Only the thread that took the name (App.Main's) gives it up in Cleanup.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,6 +21,7 @@ namespace Microsoft.Shell
 
         private static Mutex singleInstanceMutex = null;
         private static NamedPipeServerStream pipeServer = null;
+        private static int ownerThreadId = 0;
 
         #endregion
 
@@ -37,6 +39,7 @@ namespace Microsoft.Shell
             singleInstanceMutex = new Mutex(true, channelName, out isFirstInstance);
             if (isFirstInstance)
             {
+                ownerThreadId = Thread.CurrentThread.ManagedThreadId;
                 pipeServer = new NamedPipeServerStream(channelName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 var listener = new Thread(Listen) { IsBackground = true, Name = "SingleInstanceListener" };
                 listener.Start(pipeServer);
@@ -67,13 +70,19 @@ namespace Microsoft.Shell
         }
 
         /// <summary>
-        /// Releases the name and the listening pipe that this process holds. It may be called
-        /// from any thread, more than once, and does not throw.
+        /// Releases the name and the listening pipe that this process holds when called on the
+        /// thread that took the name; on any other thread it leaves both in place. It may be
+        /// called more than once and does not throw.
         /// </summary>
         public static void Cleanup()
         {
             try
             {
+                if (Thread.CurrentThread.ManagedThreadId != ownerThreadId)
+                {
+                    return;
+                }
+
                 Mutex mutex = Interlocked.Exchange(ref singleInstanceMutex, null);
                 if (mutex != null)
                 {
