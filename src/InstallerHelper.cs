@@ -528,10 +528,12 @@ namespace Telritor.Installer
                 procStartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "cmd.exe");
                 procStartInfo.Arguments = cmdArgument;
 
-                var wbProcess = Process.Start(procStartInfo);
-                if (wait)
+                using (var wbProcess = Process.Start(procStartInfo))
                 {
-                    wbProcess.WaitForExit();
+                    if (wait)
+                    {
+                        wbProcess.WaitForExit();
+                    }
                 }
 
                 InstallerLog.WriteToLogFile("Admin Process End : " + cmdArgument);
@@ -954,6 +956,7 @@ namespace Telritor.Installer
                             if (subValues.Length == 1)
                             {
                                 isManyProductCodeExist = false;
+                                productCodes.Dispose();
                                 return
                                     ConvertFromRegistryFormat(subValues.FirstOrDefault(s => s.Length == 32)
                                         .ToString());
@@ -961,11 +964,16 @@ namespace Telritor.Installer
                             else if (subValues.Length > 1)
                             {
                                 isManyProductCodeExist = true;
+                                productCodes.Dispose();
                                 InstallerLog.WriteToLogFile("GetUpgradeCode(). More then one product key found.");
                                 return null;
                             }
                         }
 
+                        productCodes.Dispose();
+                    }
+                    else if (productCodes != null)
+                    {
                         productCodes.Dispose();
                     }
                 }
@@ -1672,8 +1680,8 @@ namespace Telritor.Installer
         #region Launch
 
         /// <summary>
-        /// Tries each service port in turn. Only the exact body "success" counts. Any exception
-        /// returns false at once, so later ports are not tried after a failure.
+        /// Tries each service port in turn. Only the exact body "success" counts. A port that fails
+        /// is passed over for the next one.
         /// </summary>
         public static bool TelritorServiceForAutoLaunchWithCredentialsNancyCall(string credentialsForAutoLaunch)
         {
@@ -1706,7 +1714,7 @@ namespace Telritor.Installer
                 }
                 catch (Exception ex)
                 {
-                    return false;
+                    continue;
                 }
             }
 

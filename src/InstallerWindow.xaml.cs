@@ -1038,10 +1038,13 @@ namespace Telritor.Installer
                 skipCounter = 0;
                 InstallerHelper.InstallerStatus = InstallerStatus.Downloading.ToString();
 
-                mInstallerSkipTimer = new Timer();
-                mInstallerSkipTimer.Interval = 1000;
-                mInstallerSkipTimer.Elapsed += mInstallerSkipTimer_Elapsed;
-                mInstallerSkipTimer.Start();
+                if (mInstallerSkipTimer == null)
+                {
+                    mInstallerSkipTimer = new Timer();
+                    mInstallerSkipTimer.Interval = 1000;
+                    mInstallerSkipTimer.Elapsed += mInstallerSkipTimer_Elapsed;
+                    mInstallerSkipTimer.Start();
+                }
 
                 if (mSlideShowTimer == null)
                 {
@@ -2017,7 +2020,8 @@ namespace Telritor.Installer
                 }
                 else if (process.ExitCode == 1638)
                 {
-                    System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
+                    // ShowInstallCompleted waits for the slide show, which moves on the UI thread.
+                    Task.Factory.StartNew(new Action(() =>
                     {
                         try
                         {
@@ -2033,7 +2037,8 @@ namespace Telritor.Installer
                 else if ((process.ExitCode == 3010) || (rebootRequired == true))
                 {
                     rebootRequired = true;
-                    System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
+                    // ShowInstallCompleted waits for the slide show, which moves on the UI thread.
+                    Task.Factory.StartNew(new Action(() =>
                     {
                         try
                         {
@@ -2055,6 +2060,12 @@ namespace Telritor.Installer
             catch (Exception ex)
             {
                 InstallerLog.WriteToLogFile("InstallTelritorTask() Failed. " + ex, "");
+                if (mInstallProgressTimer != null)
+                {
+                    mInstallProgressTimer.Stop();
+                    mInstallProgressTimer.Dispose();
+                    mInstallProgressTimer = null;
+                }
                 InstallerHelper.DeleteFile(installerProgressFilePath);
                 rebootRequired = InstallerHelper.KillExplorer();
                 this.ShowInstallError();

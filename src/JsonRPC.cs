@@ -92,18 +92,20 @@ namespace Telritor.Installer
                 httpWebRequest.ProtocolVersion = HttpVersion.Version10;
                 httpWebRequest.ServicePoint.ConnectionLeaseTimeout = 0;
 
-                Stream webRequestStream = httpWebRequest.GetRequestStream();
-                byte[] jsonRequestBytes = System.Text.Encoding.UTF8.GetBytes(jsonRpcParams);
-                webRequestStream.Write(jsonRequestBytes, 0, jsonRequestBytes.Length);
-                webRequestStream.Close();
+                using (Stream webRequestStream = httpWebRequest.GetRequestStream())
+                {
+                    byte[] jsonRequestBytes = System.Text.Encoding.UTF8.GetBytes(jsonRpcParams);
+                    webRequestStream.Write(jsonRequestBytes, 0, jsonRequestBytes.Length);
+                }
 
                 webResponse = httpWebRequest.GetResponse();
                 streamReader = new StreamReader(webResponse.GetResponseStream());
 
                 String jsonReturnString = streamReader.ReadToEnd();
                 JObject jsonResponse = (JObject)JsonConvert.DeserializeObject(jsonReturnString);
-                var returnResult = jsonResponse["result"].ToObject<T>();
-                var returnError = jsonResponse["error"].ToObject<JsonRpcError>();
+                // A JSON-RPC 2.0 reply holds either result or error; the missing member reads as null.
+                var returnResult = (jsonResponse["result"] ?? JValue.CreateNull()).ToObject<T>();
+                var returnError = (jsonResponse["error"] ?? JValue.CreateNull()).ToObject<JsonRpcError>();
                 var returnId = jsonResponse["id"].ToObject<int>();
 
                 if (jsonRpcParameters.id == returnId)

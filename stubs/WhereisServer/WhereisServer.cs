@@ -2,7 +2,7 @@
 // download_app (a POST at any path) for the packages listed in the folder's packages.txt, a line
 // each: CODE FILE VERSION IS_CRITICAL_UPDATE IS_UNINSTALLATION_REQUIRED, for example
 // 222 wbsetup.msi 1.0.30 false false. The hash and size are computed from the file, and the url
-// is where it serves the file by GET.
+// is where it serves the file by GET. As JSON-RPC 2.0 asks, a reply holds either result or error.
 using System;
 using System.IO;
 using System.Linq;
@@ -106,7 +106,7 @@ namespace Telritor.WhereisServer
                 request = JObject.Parse(reader.ReadToEnd());
             }
 
-            var response = new JObject { ["jsonrpc"] = "2.0", ["id"] = request["id"], ["result"] = null, ["error"] = null };
+            var response = new JObject { ["jsonrpc"] = "2.0", ["id"] = request["id"] };
             string[] package = this.FindPackage((string)request["params"]?["package_code"]);
             if ((string)request["method"] != "download_app")
             {
