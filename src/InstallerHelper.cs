@@ -938,43 +938,37 @@ namespace Telritor.Installer
                 stringUpgradeCode = stringUpgradeCode.ToLower();
                 foreach (string subKeyName in regSubkey.GetSubKeyNames())
                 {
-                    RegistryKey productCodes = regSubkey.OpenSubKey(subKeyName);
-                    // RegistryKey.ToString returns the full key path, so EndsWith matches the
-                    // packed upgrade code as the last path segment.
-                    if (productCodes != null && productCodes.ToString().ToLower().EndsWith(stringUpgradeCode))
+                    using (RegistryKey productCodes = regSubkey.OpenSubKey(subKeyName))
                     {
-                        // Value names of exactly 32 characters are taken as packed product codes.
-                        // A key with exactly one value yields a product code. With more than one
-                        // value, the flag is raised and null is returned so the caller can handle
-                        // several installed products.
-                        if (productCodes.GetValueNames().Any(s =>
+                        // RegistryKey.ToString returns the full key path, so EndsWith matches the
+                        // packed upgrade code as the last path segment.
+                        if (productCodes != null && productCodes.ToString().ToLower().EndsWith(stringUpgradeCode))
                         {
-                            return s.Length == 32;
-                        }))
-                        {
-                            var subValues = productCodes.GetValueNames();
-                            if (subValues.Length == 1)
+                            // Value names of exactly 32 characters are taken as packed product codes.
+                            // A key with exactly one value yields a product code. With more than one
+                            // value, the flag is raised and null is returned so the caller can handle
+                            // several installed products.
+                            if (productCodes.GetValueNames().Any(s =>
                             {
-                                isManyProductCodeExist = false;
-                                productCodes.Dispose();
-                                return
-                                    ConvertFromRegistryFormat(subValues.FirstOrDefault(s => s.Length == 32)
-                                        .ToString());
-                            }
-                            else if (subValues.Length > 1)
+                                return s.Length == 32;
+                            }))
                             {
-                                isManyProductCodeExist = true;
-                                productCodes.Dispose();
-                                InstallerLog.WriteToLogFile("GetUpgradeCode(). More then one product key found.");
-                                return null;
+                                var subValues = productCodes.GetValueNames();
+                                if (subValues.Length == 1)
+                                {
+                                    isManyProductCodeExist = false;
+                                    return
+                                        ConvertFromRegistryFormat(subValues.FirstOrDefault(s => s.Length == 32)
+                                            .ToString());
+                                }
+                                else if (subValues.Length > 1)
+                                {
+                                    isManyProductCodeExist = true;
+                                    InstallerLog.WriteToLogFile("GetUpgradeCode(). More then one product key found.");
+                                    return null;
+                                }
                             }
                         }
-
-                        productCodes.Dispose();
-                    }
-                    else if (productCodes != null)
-                    {
-                        productCodes.Dispose();
                     }
                 }
             }
