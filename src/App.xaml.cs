@@ -97,7 +97,7 @@ namespace Telritor.Installer
                 this.InitializeComponent();
                 string[] args = System.Environment.GetCommandLineArgs();
                 InstallerWindow installer = new InstallerWindow();
-                if (args.Length == 2 && args[1].ToString() == "/scheduler")
+                if (args.Length == 2 && args[1] == "/scheduler")
                 {
                     installer.WindowState = WindowState.Minimized;
                     InstallerWindow.IsRunByScheduler = true;

@@ -958,8 +958,7 @@ namespace Telritor.Installer
                                 {
                                     isManyProductCodeExist = false;
                                     return
-                                        ConvertFromRegistryFormat(subValues.FirstOrDefault(s => s.Length == 32)
-                                            .ToString());
+                                        ConvertFromRegistryFormat(subValues.FirstOrDefault(s => s.Length == 32));
                                 }
                                 else if (subValues.Length > 1)
                                 {
